@@ -1,7 +1,6 @@
 using Elvavex.Helpers;
 using Elvavex.ProjectsLib.Models;
 using SharpSvn;
-using SharpSvn.Security;
 using System.Collections.ObjectModel;
 
 namespace Elvavex.ProjectsLib.Services
