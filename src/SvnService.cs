@@ -40,8 +40,8 @@ namespace Elvavex.ProjectsLib.Services
 
         public async Task<SvnDeployService> GetSvnDeployServiceAsync(string domainName, CancellationToken cancellationToken = default)
         {
-            //Provo a raggiungersi HTTP e poi eventualmente controllo anche HTTPS
-            foreach (var scheme in new string[] { "http://", "https://" })
+            //Provo a raggiungersi HTTPS e poi eventualmente controllo anche HTTP
+            foreach (var scheme in new string[] { "https://", "http://" })
                 try
                 {
                     var service = new SvnDeployService(scheme + domainName);
@@ -59,7 +59,7 @@ namespace Elvavex.ProjectsLib.Services
 
         public async Task<long> SvnHostingUpdate(Project project, Hosting hosting)
         {
-            var domainName = hosting?.DomainName.IsNullOrEmpty(project.Name, true);
+            var domainName = (hosting?.DomainName).IsNullOrEmpty(project.Name, true);
 
             var svnService = await GetSvnDeployServiceAsync(domainName);
 

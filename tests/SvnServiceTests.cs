@@ -33,6 +33,7 @@ namespace Elvavex.ProjectsLib.Tests
 
             var revision = svn.CommitElsewhere("two\n");
             Assert.Equal(revision, await new SvnService().SvnHostingUpdate(new Project() { Name = domain }, new Hosting() { DomainName = " " }));
+            Assert.Equal(revision, await new SvnService().SvnHostingUpdate(new Project() { Name = domain }, null!));
 
             var error = await Assert.ThrowsAsync<Exception>(() => new SvnService().GetSvnDeployServiceAsync("localhost:1"));
             Assert.Equal("Hosting localhost:1 is not under svn.", error.Message);
