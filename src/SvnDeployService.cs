@@ -23,7 +23,7 @@ namespace Elvavex.ProjectsLib.Services
         {
             var info = await GetServiceInfoAsync(cancellationToken);
 
-            var key = Helpers.SecurityHelper.Encrypt($"CLIENT_SvnDeployService_{info.Date.Ticks}", o => o.UseGlobalLibKeys());
+            var key = SecurityHelper.Encrypt($"CLIENT_SvnDeployService_{info.Date.Ticks}", o => o.UseGlobalLibKeys());
 
             var auth = await recieveResultAsync<string>("login&loginHash=" + HttpUtility.UrlEncode(key), false, cancellationToken);
 
